@@ -20,6 +20,14 @@ namespace ALLERIO
         {
             _db1ConnectionString = "Server=203.0.113.10;Port=5432;Database=target_db1;User Id=postgres;Password=<password>;SslMode=Require;Timeout=1000;CommandTimeout=3000"; 
             _db2ConnectionString = "Server=203.0.113.10;Port=5432;Database=target_db2;User Id=postgres;Password=<password>;SslMode=Require;Timeout=1000;CommandTimeout=3000";
+
+            // PG_SERVER, when set, names the host in place of the fixed address.
+            string server = Environment.GetEnvironmentVariable("PG_SERVER");
+            if (!string.IsNullOrEmpty(server))
+            {
+                _db1ConnectionString = _db1ConnectionString.Replace("203.0.113.10", server);
+                _db2ConnectionString = _db2ConnectionString.Replace("203.0.113.10", server);
+            }
         }
 
         public string GetConnectionString(string database)

@@ -1,0 +1,20 @@
+-- Control table read by OracleHelper.GetControlTableRows and written by UpdateControlTableLog.
+-- One row per transfer job; only rows with IS_ACTIVE = 'YES' are run.
+CREATE TABLE ORACLE_TO_POSTGRACE (
+    TRANS_ID             VARCHAR(50),
+    ORACLE_DATABASE      VARCHAR(30),
+    ORACLE_TABLE_NAME    VARCHAR(128),
+    PRIMARY_KEY_COLUMN   VARCHAR(400),
+    COLUMN_LIST          VARCHAR(4000),
+    ORACLE_WHERE_CLAUSE  VARCHAR(4000),
+    POST_GRACE_DATABASE  VARCHAR(30),
+    POSTGRACE_TABLE_NAME VARCHAR(128),
+    MAIN_TABLE           VARCHAR(128),
+    TRANSFER_MODE        VARCHAR(20),
+    UPDATE_FLAG_COLUMN   VARCHAR(128),
+    UPDATE_FLAG_VALUE    VARCHAR(400),
+    UPDATE_WHERE_CLAUSE  VARCHAR(4000),
+    REFRESH_LOG          VARCHAR(1000),
+    LOG_DATE             TIMESTAMP,
+    IS_ACTIVE            VARCHAR(3)
+);
