@@ -12,8 +12,12 @@ if ! command -v pg_ctlcluster >/dev/null; then
 fi
 version=$(ls /usr/lib/postgresql | sort -V | tail -n 1)
 pg_lsclusters -h | grep -q . || pg_createcluster "$version" main
-cluster=$(pg_lsclusters -h | head -n 1 | awk '{print $1, $2}')
-pg_ctlcluster $cluster status >/dev/null || pg_ctlcluster $cluster start
+read -r version cluster port _ _ datadir _ < <(pg_lsclusters -h | head -n 1)
+if ! pg_isready -q -p "$port"; then
+    # A server that was killed leaves its lock files behind, and their process number may still be taken.
+    rm -f "$datadir/postmaster.pid" "/var/run/postgresql/.s.PGSQL.$port.lock"
+    pg_ctlcluster "$version" "$cluster" start
+fi
 
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -v password='<password>' <<'SQL'
 SELECT format('CREATE ROLE %I LOGIN', name) FROM unnest(ARRAY['app_user', 'hrms_user']) AS name
