@@ -7,14 +7,16 @@ using ALLERIO.Models;
 namespace ALLERIO
 {
     /// <summary>
-    /// Each call opens its own short-lived connection, chosen by a logical database name. The
-    /// pooling settings let repeated opens reuse physical connections.
+    /// Each call opens its own short-lived connection, chosen by a logical database name, except
+    /// that a read's connection is kept for the flag update that follows it. The pooling settings
+    /// let repeated opens reuse physical connections.
     /// </summary>
     public class OracleHelper : IDisposable
     {
         // Hardcoded connection strings for multiple Oracle databases (FENRINO and HRMS)
         private readonly Dictionary<string, string> _oracleConnectionStrings;
         private OracleConnection _connection;
+        private OracleTransaction _transaction;
         /// <summary>
         /// This is appended to every connection string, so each entry must end with a semicolon
         /// before it.
@@ -108,27 +110,30 @@ namespace ALLERIO
         {
             string connectionString = GetOracleConnectionString(oracleDatabase);
 
-            using (var connection = new OracleConnection(connectionString))
+            // The connection stays open in a serializable transaction until UpdateSourceTableFlag
+            // commits it, so the flag update sees only the rows that this read saw.
+            _connection?.Dispose();
+            _connection = new OracleConnection(connectionString);
+            var connection = _connection;
+            connection.Open();
+            _transaction = connection.BeginTransaction(IsolationLevel.Serializable);
+            // The column list and WHERE text are spliced into the SQL verbatim, so they must
+            // be valid Oracle syntax, and the WHERE text omits the keyword. For example, "ID,
+            // NAME" and "STATUS='N'" give SELECT ID, NAME FROM T WHERE STATUS='N'.
+            string selectClause = string.IsNullOrWhiteSpace(columnList) ? "*" : columnList;
+            string whereSql = string.IsNullOrWhiteSpace(whereClause) ? "" : $" WHERE {whereClause}";
+            string query = $"SELECT {selectClause} FROM {tableName}{whereSql}";
+            using (var command = new OracleCommand(query, connection))
             {
-                connection.Open();
-                // The column list and WHERE text are spliced into the SQL verbatim, so they must
-                // be valid Oracle syntax, and the WHERE text omits the keyword. For example, "ID,
-                // NAME" and "STATUS='N'" give SELECT ID, NAME FROM T WHERE STATUS='N'.
-                string selectClause = string.IsNullOrWhiteSpace(columnList) ? "*" : columnList;
-                string whereSql = string.IsNullOrWhiteSpace(whereClause) ? "" : $" WHERE {whereClause}";
-                string query = $"SELECT {selectClause} FROM {tableName}{whereSql}";
-                using (var command = new OracleCommand(query, connection))
+                var dataTable = new DataTable();
+                using (var adapter = new OracleDataAdapter(command))
                 {
-                    var dataTable = new DataTable();
-                    using (var adapter = new OracleDataAdapter(command))
-                    {
-                        // Fill loads the whole result set into memory. The DataTable's column
-                        // names later become both the column names and the parameter names of the
-                        // PostgreSQL insert.
-                        adapter.Fill(dataTable);
-                    }
-                    return dataTable;
+                    // Fill loads the whole result set into memory. The DataTable's column
+                    // names later become both the column names and the parameter names of the
+                    // PostgreSQL insert.
+                    adapter.Fill(dataTable);
                 }
+                return dataTable;
             }
         }
 
@@ -183,11 +188,10 @@ namespace ALLERIO
                 return 0; // No flag to update
             }
 
-            string connectionString = GetOracleConnectionString(oracleDatabase);
-
-            using (var connection = new OracleConnection(connectionString))
+            // It runs on the connection of the read before it, in that read's transaction, so rows
+            // added since the read are not flagged.
+            using (var connection = _connection)
             {
-                connection.Open();
                 
                 // Build WHERE clause: use UPDATE_WHERE_CLAUSE if provided, otherwise use the same WHERE as transfer
                 string combinedWhere = string.IsNullOrWhiteSpace(whereClause) && string.IsNullOrWhiteSpace(transferWhereClause)
@@ -245,6 +249,7 @@ namespace ALLERIO
 
                     // Zero rows updated is returned as a normal result, not treated as an error.
                     int rowsAffected = command.ExecuteNonQuery();
+                    _transaction.Commit();
                     return rowsAffected;
                 }
                 finally

@@ -12,14 +12,15 @@ namespace ALLERIO
     /// </summary>
     public class PostgreHelper : IDisposable
     {
-        // Hardcoded connection strings for two databases
+        // Hardcoded connection strings for two databases. They hold no password: Npgsql takes it
+        // from the environment variable PGPASSWORD or from the user's pgpass file.
         private readonly string _db1ConnectionString;
         private readonly string _db2ConnectionString;
 
         public PostgreHelper()
         {
-            _db1ConnectionString = "Server=203.0.113.10;Port=5432;Database=target_db1;User Id=postgres;Password=<password>;SslMode=Require;Timeout=1000;CommandTimeout=3000"; 
-            _db2ConnectionString = "Server=203.0.113.10;Port=5432;Database=target_db2;User Id=postgres;Password=<password>;SslMode=Require;Timeout=1000;CommandTimeout=3000";
+            _db1ConnectionString = "Server=203.0.113.10;Port=5432;Database=target_db1;User Id=postgres;SslMode=Require;Timeout=1000;CommandTimeout=3000"; 
+            _db2ConnectionString = "Server=203.0.113.10;Port=5432;Database=target_db2;User Id=postgres;SslMode=Require;Timeout=1000;CommandTimeout=3000";
 
             // PG_SERVER, when set, names the host in place of the fixed address.
             string server = Environment.GetEnvironmentVariable("PG_SERVER");

@@ -50,7 +50,23 @@ namespace Oracle.DataAccess.Client
 
         public void Open() => Connection.Open();
 
+        // Oracle's SERIALIZABLE reads from one snapshot, as PostgreSQL's REPEATABLE READ does.
+        public OracleTransaction BeginTransaction(IsolationLevel isolationLevel) => new OracleTransaction(
+            Connection.BeginTransaction(isolationLevel == IsolationLevel.Serializable ? IsolationLevel.RepeatableRead : isolationLevel));
+
         public void Dispose() => Connection.Dispose();
+    }
+
+    public class OracleTransaction
+    {
+        private readonly NpgsqlTransaction _transaction;
+
+        internal OracleTransaction(NpgsqlTransaction transaction)
+        {
+            _transaction = transaction;
+        }
+
+        public void Commit() => _transaction.Commit();
     }
 
     public class OracleCommand : IDisposable

@@ -25,6 +25,7 @@ namespace ALLERIO.Tests
         protected DatabaseTest()
         {
             Environment.SetEnvironmentVariable("PG_SERVER", "127.0.0.1");
+            Environment.SetEnvironmentVariable("PGPASSWORD", "<password>");
             Execute(Fenrino, "TRUNCATE ORACLE_TO_POSTGRACE");
         }
 

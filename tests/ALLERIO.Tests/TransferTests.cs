@@ -23,6 +23,8 @@ namespace ALLERIO.Tests
             Assert.Equal(new[] { "1,Ann", "3,Cid" }, Rows(TargetDb1, "SELECT * FROM STG_EMP ORDER BY ID"));
             Assert.Equal(new[] { "1,Ann", "3,Cid" }, Rows(TargetDb1, "SELECT * FROM EMP ORDER BY ID"));
             Assert.Equal(new[] { "1,SUCCESS,True" }, ControlLog());
+            // The password comes from PGPASSWORD, not from the code.
+            Assert.DoesNotContain("Password", new PostgreHelper().GetConnectionString("PUMP_DB") + new PostgreHelper().GetConnectionString("CONCOR_DB"));
         }
 
         [Fact]
@@ -75,6 +77,15 @@ namespace ALLERIO.Tests
 
             Assert.Equal(new[] { "1,", "2,Y", "3," }, Rows(Fenrino, "SELECT ID, SENT FROM SRC_CONSTANT ORDER BY ID"));
             Assert.Equal(new[] { "1,True", "2,", "3,True" }, Rows(Fenrino, "SELECT ID, SENT ~ '^[0-9]+$' FROM SRC_SEQUENCE ORDER BY ID"));
+
+            // A row added between the read and the flag update was not copied, so it is not flagged.
+            using (var oracle = new OracleHelper())
+            {
+                oracle.GetTableData("FENRINO", "SRC_CONSTANT", null, "SENT IS NULL");
+                Execute(Fenrino, "INSERT INTO SRC_CONSTANT VALUES (4, 'IT', NULL)");
+                oracle.UpdateSourceTableFlag("FENRINO", "SRC_CONSTANT", "SENT", "Z", null, "SENT IS NULL");
+            }
+            Assert.Equal(new[] { "1,Z", "2,Y", "3,Z", "4," }, Rows(Fenrino, "SELECT ID, SENT FROM SRC_CONSTANT ORDER BY ID"));
         }
 
         [Fact]
