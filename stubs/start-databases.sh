@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Starts this machine's PostgreSQL for ALLERIO, safe to run again. It serves the target databases
 # target_db1 and target_db2 and, through the Oracle stand-in in stubs/Oracle.DataAccess, the Oracle
-# databases FENRINO and MYHRMS as fenrino and myhrms. The roles get the password that the code's
-# connection strings name.
+# databases FENRINO and MYHRMS as fenrino and myhrms. The roles get the password that the Oracle
+# connection strings name and that the README's start passes in PGPASSWORD.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
