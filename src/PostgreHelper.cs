@@ -57,7 +57,7 @@ namespace ALLERIO
             {
                 connection.Open();
 
-                // ✅ START TRANSACTION - All operations must succeed or all will fail
+                // START TRANSACTION - All operations must succeed or all will fail
                 using (var transaction = connection.BeginTransaction())
                 {
                     try
@@ -108,14 +108,14 @@ namespace ALLERIO
                             Console.WriteLine($"No main table specified. Data only transferred to staging table '{stagingTable}'");
                         }
 
-                        // ✅ COMMIT TRANSACTION - All changes successful
+                        // COMMIT TRANSACTION - All changes successful
                         transaction.Commit();
                         Console.WriteLine($"Transfer completed successfully for '{stagingTable}'");
 
                     }
                     catch (Exception ex)
                     {
-                        // ❌ ROLLBACK TRANSACTION - Undo all changes if any error occurs
+                        // ROLLBACK TRANSACTION - Undo all changes if any error occurs
                         transaction.Rollback();
                         // The rollback completes before the wrapped exception is thrown. The
                         // original error stays available as the inner exception.
