@@ -140,7 +140,7 @@ namespace ALLERIO
         /// <summary>
         /// Updates the control table log for a specific transfer.
         /// </summary>
-        public void UpdateControlTableLog(string oracleDatabase, string oracleTableName, string transID, string errorMessage)
+        public void UpdateControlTableLog(string oracleDatabase, string oracleTableName, string transID, string refreshLog)
         {
             string connectionString = GetOracleConnectionString("FENRINO");
 
@@ -157,7 +157,7 @@ namespace ALLERIO
                                                     AND TRANS_ID = :TRANS_ID";
                 using (var command = new OracleCommand(query, connection))
                 {
-                    command.Parameters.Add("LOG", OracleDbType.Varchar2).Value = errorMessage;
+                    command.Parameters.Add("LOG", OracleDbType.Varchar2).Value = refreshLog;
                     // Local machine time is stored.
                     command.Parameters.Add("LOG_DATE_PARAM", OracleDbType.Date).Value = DateTime.Now;
                     command.Parameters.Add("ORACLE_DB", OracleDbType.Varchar2).Value = oracleDatabase;
